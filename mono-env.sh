@@ -29,7 +29,7 @@ gcc -shared -fPIC -O2 -Wall -o "$root/stubs/bin/libDLT_id.so" "$root/stubs/DLT_i
 case "$1" in
 	test) dotnet build "$root/tests" -nologo -v q
 		cd "$root/tests/bin/Debug/net48"
-		run=(mono "$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" DltIdNet.Tests.dll -noshadow) ;;
+		run=(mono "$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" DltIdNet.Tests.dll -noshadow "${@:2}") ;;
 	example) dotnet build "$root/example" -nologo -v q
 		run=(mono "$root/example/bin/Debug/net48/Example.exe" "${@:2}") ;;
 	*) echo "usage: $0 test|example [args]" >&2; exit 2 ;;
