@@ -26,7 +26,7 @@ if [ ! -e "$R/.ready" ]; then
 fi
 mkdir -p "$root/stubs/bin"
 gcc -shared -fPIC -O2 -Wall -o "$root/stubs/bin/libDLT_id.so" "$root/stubs/DLT_id.c"
-case "$1" in
+case "${1:-}" in
 	test) dotnet build "$root/tests" -nologo -v q
 		cd "$root/tests/bin/Debug/net48"
 		run=(mono "$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" DltIdNet.Tests.dll -noshadow "${@:2}") ;;
