@@ -47,11 +47,20 @@ static char *section_of(char *line)
 	return s + 1;
 }
 
+/* The value of a "key=value" line for that key, or NULL. */
+static char *value_of(char *line, const char *key)
+{
+	char *eq = strchr(line, '=');
+	if (!eq) return NULL;
+	*eq = 0;
+	return strcasecmp(trim(line), key) == 0 ? trim(eq + 1) : NULL;
+}
+
 /* 0 and the value when found; E_NO_KEY when the key or section is missing.
  * key NULL asks whether the section exists. */
 static int ini_get(const char *section, const char *key, char *value, int len)
 {
-	char line[1024], copy[1024], *name, *eq;
+	char line[1024], copy[1024], *name, *v;
 	int in = 0, ret = E_NO_KEY;
 	FILE *f = fopen(ini_path(), "r");
 	if (value && len > 0) value[0] = 0;
@@ -61,12 +70,9 @@ static int ini_get(const char *section, const char *key, char *value, int len)
 		if ((name = section_of(copy))) {
 			in = strcasecmp(name, section) == 0;
 			if (in && !key) ret = 0;
-		} else if (in && key && (eq = strchr(line, '='))) {
-			*eq = 0;
-			if (strcasecmp(trim(line), key) == 0) {
-				snprintf(value, len, "%s", trim(eq + 1));
-				ret = 0;
-			}
+		} else if (in && key && (v = value_of(line, key))) {
+			snprintf(value, len, "%s", v);
+			ret = 0;
 		}
 	}
 	fclose(f);
@@ -80,7 +86,7 @@ int DLT_GET_PARAM(const char *section, const char *keyName, char *value, int val
 
 int DLT_SET_PARAM(const char *section, const char *keyName, const char *value)
 {
-	char line[1024], copy[1024], *name, *eq, *out = NULL, tmp[4096];
+	char line[1024], copy[1024], *name, *out = NULL, tmp[4096];
 	size_t size = 0;
 	int in = 0, done = 0;
 	FILE *mem = open_memstream(&out, &size), *f = fopen(ini_path(), "r");
@@ -89,12 +95,9 @@ int DLT_SET_PARAM(const char *section, const char *keyName, const char *value)
 		if ((name = section_of(copy))) {
 			if (in && !done) { fprintf(mem, "%s=%s\n", keyName, value); done = 1; }
 			in = strcasecmp(name, section) == 0;
-		} else if (in && !done && (eq = strchr(copy, '='))) {
-			*eq = 0;
-			if (strcasecmp(trim(copy), keyName) == 0) {
-				snprintf(line, sizeof line, "%s=%s\n", keyName, value);
-				done = 1;
-			}
+		} else if (in && !done && value_of(copy, keyName)) {
+			snprintf(line, sizeof line, "%s=%s\n", keyName, value);
+			done = 1;
 		}
 		fputs(line, mem);
 		if (line[strlen(line) - 1] != '\n') fputc('\n', mem);
