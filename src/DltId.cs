@@ -195,7 +195,7 @@ namespace DltIdNet
 			DLT_GET_PARAM("CONFIGURACION", "nombre_driver", sTipo, 256);
 			string sTipoDrv = sTipo.ToString();
 			
-			if (sUsar.ToString() == 1.ToString() &&
+			if (sUsar.ToString() == "1" &&
 				(sTipoDrv == "FILEDIR" || sTipoDrv == "DIR" || sTipoDrv == "SERVIDOR"))
 			{
 				// Get host and port		   
