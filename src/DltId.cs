@@ -355,8 +355,7 @@ namespace DltIdNet
 			}
 			finally
 			{
-				if (httpClient != null)
-					((IDisposable)httpClient).Dispose();
+				httpClient.Dispose();
 			}
 
 			if (!bImages)
@@ -379,8 +378,7 @@ namespace DltIdNet
 					}
 					finally
 					{
-						if (httpClient != null)
-							((IDisposable)httpClient).Dispose();
+						httpClient.Dispose();
 					}
 				}
 			}
